@@ -34,6 +34,21 @@ namespace AcademyOffline.Tests {
             return form;
         }
 
+        // Posts a message as the page's script would; a box that opens meanwhile is answered by answer.
+        private static string Post(Form form, object core, string json, Func<Form, IButtonControl> answer) {
+            string seen = null;
+            using (Timer timer = new Timer { Interval = 100 }) {
+                timer.Tick += delegate {
+                    Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form);
+                    if (box == null) return;
+                    timer.Stop(); seen = box.Text; answer(box).PerformClick();
+                };
+                timer.Start();
+                ((dynamic)core).PostMessageFromPage(json);
+            }
+            return seen;
+        }
+
         [Fact]
         public void SelfTestReportsTheUnpackedPayloadOrTheError() {
             string result = Path.Combine(data, "result.json");
@@ -73,6 +88,35 @@ namespace AcademyOffline.Tests {
                     Assert.Equal(index, web.Text);
                 }
             }
+        }
+
+        [Fact]
+        public void SavePackWritesTheDecodedBytesWhereTheDialogSays() {
+            string target = Path.Combine(data, "lesson-1.agopack");
+            using (ReaderForm form = Show()) {
+                string title = Post(form, (object)((dynamic)form.Controls[0]).CoreWebView2, "{\"type\":\"savePack\",\"filename\":\"lesson-1.agopack\",\"data\":\"AAEC/w==\"}", dialog => {
+                    ComboBox name = dialog.Controls.OfType<ComboBox>().Single(c => c.Text == "lesson-1.agopack");
+                    name.Text = target;
+                    return dialog.AcceptButton;
+                });
+                Assert.Equal("Сохранить блок для передачи", title);
+            }
+            Assert.Equal(new byte[] { 0, 1, 2, 255 }, File.ReadAllBytes(target));
+        }
+
+        [Fact]
+        public void SavePackIgnoresBadNamesAndOtherOriginsAndWarnsOnBadData() {
+            using (ReaderForm form = Show()) {
+                object core = ((dynamic)form.Controls[0]).CoreWebView2;
+                Func<Form, IButtonControl> cancel = box => box.CancelButton ?? box.AcceptButton;
+                Assert.Null(Post(form, core, "{\"type\":\"savePack\",\"filename\":\"../x.agopack\",\"data\":\"AAEC\"}", cancel));
+                Assert.Equal("Передача курса", Post(form, core, "{\"type\":\"savePack\",\"filename\":\"x.agopack\",\"data\":\"%%\"}", cancel));
+                // A document from another host, as if its navigation had not been cancelled.
+                core.GetType().GetField("NavigationStarting", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(core, null);
+                ((dynamic)core).Navigate("https://example.org/index.html");
+                Assert.Null(Post(form, core, "{\"type\":\"savePack\",\"filename\":\"x.agopack\",\"data\":\"AAEC\"}", cancel));
+            }
+            Assert.Empty(Directory.GetFiles(data, "*.agopack", SearchOption.AllDirectories));
         }
     }
 }

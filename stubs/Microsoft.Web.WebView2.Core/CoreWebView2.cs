@@ -1,6 +1,7 @@
 // Stand-in for the WebView2 SDK's Core assembly, which needs the Edge runtime and Windows. It has
 // only the members that ReaderForm calls. Navigate reads the document from the folder mapped to
-// its host and hands its text to the control; nothing is rendered and no script runs.
+// its host and hands its text to the control; nothing is rendered and no script runs, so
+// PostMessageFromPage stands for the page's window.chrome.webview.postMessage.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -111,6 +112,11 @@ namespace Microsoft.Web.WebView2.Core {
             if (content == null && folders.TryGetValue(parsed.Host, out folder)) content = File.OpenRead(Path.Combine(folder, System.Uri.UnescapeDataString(parsed.AbsolutePath.TrimStart('/'))));
             Source = uri;
             using (StreamReader reader = new StreamReader(content ?? Stream.Null)) show(reader.ReadToEnd());
+        }
+
+        /// <summary>What the shown page's window.chrome.webview.postMessage does with a message.</summary>
+        public void PostMessageFromPage(string webMessageAsJson) {
+            if (WebMessageReceived != null) WebMessageReceived(this, new CoreWebView2WebMessageReceivedEventArgs { Source = Source, WebMessageAsJson = webMessageAsJson });
         }
     }
 }
