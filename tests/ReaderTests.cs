@@ -53,7 +53,7 @@ namespace AcademyOffline.Tests {
         public void SelfTestReportsTheUnpackedPayloadOrTheError() {
             string result = Path.Combine(data, "result.json");
             Assert.Equal(0, SelfTest(data, result));
-            string web = Directory.GetDirectories(Path.Combine(data, "App")).Single() + "/web";
+            string web = Path.Combine(Directory.GetDirectories(Path.Combine(data, "App")).Single(), "web");
             Assert.Equal("{\"payload_ready\":true,\"web_files\":" + Directory.GetFiles(web).Length + ",\"version\":\"0.2.1\"}", File.ReadAllText(result));
             Assert.Equal(1, SelfTest(result, result));
             Assert.StartsWith("{\"error\":", File.ReadAllText(result));
@@ -80,7 +80,7 @@ namespace AcademyOffline.Tests {
         public void ReaderShowsTheLessonAndStaysOnItsHost() {
             using (ReaderForm form = Show()) {
                 Control web = form.Controls[0];
-                string index = File.ReadAllText(Path.Combine(data, "App", Directory.GetDirectories(Path.Combine(data, "App")).Single(), "web", "index.html"));
+                string index = File.ReadAllText(Path.Combine(Prepare(), "web", "index.html"));
                 Assert.Equal("Академия Гражданской Обороны СССР", form.Text);
                 Assert.Equal(index, web.Text);
                 foreach (string uri in new[] { "https://example.org/index.html", "http://offline.academy.local/" }) {
