@@ -72,14 +72,14 @@ namespace AcademyOffline {
             Directory.CreateDirectory(target);
             // The trailing separator stops a sibling such as "0.2.1-abcX" from passing the prefix
             // check against "0.2.1-abc".
-            string base0 = Path.GetFullPath(target) + Path.DirectorySeparatorChar;
+            string targetPrefix = Path.GetFullPath(target) + Path.DirectorySeparatorChar;
             using (MemoryStream m = new MemoryStream(bytes))
             using (ZipArchive zip = new ZipArchive(m, ZipArchiveMode.Read)) {
                 foreach (ZipArchiveEntry entry in zip.Entries) {
                     string path = Path.GetFullPath(Path.Combine(target, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
                     // Rejects any entry whose resolved path leaves the target folder, for example
                     // one containing "..\".
-                    if (!path.StartsWith(base0, StringComparison.OrdinalIgnoreCase)) throw new Exception("Некорректный путь ресурса.");
+                    if (!path.StartsWith(targetPrefix, StringComparison.OrdinalIgnoreCase)) throw new Exception("Некорректный путь ресурса.");
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
                     byte[] wanted; using (Stream es = entry.Open()) using (MemoryStream tmp = new MemoryStream()) { es.CopyTo(tmp); wanted = tmp.ToArray(); }
                     bool same = false;
