@@ -121,7 +121,7 @@ namespace AcademyOffline {
 
         private async void Start(object sender, EventArgs args) {
             try {
-                string version = CoreWebView2Environment.GetAvailableBrowserVersionString();
+                CoreWebView2Environment.GetAvailableBrowserVersionString();
                 CoreWebView2EnvironmentOptions options = new CoreWebView2EnvironmentOptions(
                     "--disable-background-networking --disable-component-update --disable-sync");
                 // Passing null for the browser folder selects the installed Evergreen runtime. The
