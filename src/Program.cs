@@ -154,7 +154,7 @@ namespace AcademyOffline {
                 web.CoreWebView2.WebMessageReceived += Receive;
                 // The flag lets lesson scripts detect the desktop host before their own code runs.
                 await web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("window.ACADEMY_NATIVE='windows';");
-                web.CoreWebView2.Navigate("https://offline.academy.local/index.html");
+                web.CoreWebView2.Navigate("https://" + Host + "/index.html");
             } catch (WebView2RuntimeNotFoundException) {
                 MessageBox.Show("Для первого запуска нужен Microsoft Edge WebView2.\n\nУстановите MicrosoftEdgeWebView2RuntimeInstallerX64.exe из автономного комплекта, затем снова откройте Академию. Интернет для этого не нужен.", "Компонент первого запуска", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 Close();
