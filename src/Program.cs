@@ -41,7 +41,7 @@ namespace AcademyOffline {
             } catch (Exception e) {
                 // In self-test mode, failures go to the result file as JSON with exit code 1
                 // instead of a dialog box.
-                if (args.Length == 2 && args[0] == "--self-test") { File.WriteAllText(args[1], "{\"error\":" + new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(e.ToString()) + "}"); Environment.ExitCode = 1; return; }
+                if (args.Length == 2 && args[0] == "--self-test") { File.WriteAllText(args[1], "{\"error\":" + new JavaScriptSerializer().Serialize(e.ToString()) + "}"); Environment.ExitCode = 1; return; }
                 MessageBox.Show("Не удалось открыть Академию.\n\n" + e.Message, "Академия Гражданской Обороны СССР", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
