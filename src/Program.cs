@@ -53,7 +53,7 @@ namespace AcademyOffline {
             if (name != "Microsoft.Web.WebView2.Core" && name != "Microsoft.Web.WebView2.WinForms") return null;
             using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(name + ".dll")) {
                 if (s == null) return null;
-                MemoryStream m = new MemoryStream(); try { s.CopyTo(m); return Assembly.Load(m.ToArray()); } finally { m.Dispose(); }
+                using (MemoryStream m = new MemoryStream()) { s.CopyTo(m); return Assembly.Load(m.ToArray()); }
             }
         }
 
